@@ -1,10 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
 
-public class LauncherTests {
+public class LauncherTests : IDisposable {
     static readonly string Exe=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"HumanityLauncherPatched.exe");
 
     // Calls the launcher's private static methods as they are.
@@ -12,7 +13,9 @@ public class LauncherTests {
         MethodInfo m=Type.GetType("HumanityLauncherPatched, HumanityLauncherPatched").GetMethod(name,BindingFlags.NonPublic|BindingFlags.Static);
         try { return m.Invoke(null,a); } catch(TargetInvocationException e){ throw e.InnerException; }
     }
-    static string TempDir(){ string d=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+    readonly List<string> dirs=new List<string>();
+    string TempDir(){ string d=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); dirs.Add(d); return d; }
+    public void Dispose(){ foreach(var d in dirs) Directory.Delete(d,true); }
 
     [Fact] public void SelfTestWithoutScriptFailsAndLogsBesideLauncher(){
         string dir=TempDir(), exe=Path.Combine(dir,"HumanityLauncherPatched.exe"); File.Copy(Exe,exe);
