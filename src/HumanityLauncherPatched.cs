@@ -50,7 +50,7 @@ internal static class HumanityLauncherPatched {
     static bool IsGameRoot(string p){ return Directory.Exists(p) && File.Exists(Path.Combine(p,"Humanity.exe")) && File.Exists(Path.Combine(p,"arc.dat")); }
 
     [STAThread] static int Main(string[] args) {
-        string gameDir=ArgValue(args,"--game-dir"); string exeDir=AppDomain.CurrentDomain.BaseDirectory; string log=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Humanity_CN_patched_launcher.log"); bool hidden=Flag(args,"--prepare-only")||Flag(args,"--self-test")||Flag(args,"--no-ui");
+        string gameDir=ArgValue(args,"--game-dir"); string exeDir=AppDomain.CurrentDomain.BaseDirectory; string log=Path.Combine(exeDir,"Humanity_CN_patched_launcher.log"); bool hidden=Flag(args,"--prepare-only")||Flag(args,"--self-test")||Flag(args,"--no-ui");
         try {
             byte[] script=Resource("Humanity.script.dat",ScriptHash);
             // Self-test checks only the embedded script and needs no game folder.
